@@ -6,6 +6,13 @@ using System.Security.Principal;
 
 namespace GameFix.Core
 {
+    public class InstallResult
+    {
+        public bool Success;
+        public string Message;
+        public long ElapsedMs;
+    }
+
     /// <summary>
     /// Installs one manifest Component per call by dispatching on install_type. Ids of successful
     /// installs build up in InstalledIds for the life of this instance.

@@ -141,9 +141,9 @@ namespace GameFix.Core
                 foreach (string n in libraryNames)
                     if (!string.IsNullOrEmpty(n) && allowed.Add(n)) lib.Add(n.ToLowerInvariant());
             string fixedText = NormalizeChars(text);
-            // Accepts I, l and 1 mixed up in the extension, so "xinput1_3.D1L" matches. The name
-            // part is 3 to 40 letters, digits, '_' or '-'.
-            var rx = new Regex(@"\b([A-Za-z0-9_\-]{3,40}[\.][dD][lI1][lI1])\b", RegexOptions.Compiled);
+            // Accepts l, L, I, i and 1 mixed up in the extension, so "xinput1_3.D1L", "d3dx9_43.dil"
+            // and "msvcr80.DLL" match. The name part is 3 to 40 letters, digits, '_' or '-'.
+            var rx = new Regex(@"\b([A-Za-z0-9_\-]{3,40}[\.][dD][lLIi1][lLIi1])\b", RegexOptions.Compiled);
             foreach (Match m in rx.Matches(fixedText))
             {
                 string raw = m.Groups[1].Value;

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using GameFix.Core;
+using Component = GameFix.Core.Component;
 
 namespace GameFix.UI
 {
