@@ -373,7 +373,7 @@ namespace GameFix.Test
                 // Captures the whole form size. A failure is reported under its tag and the
                 // remaining shots still run.
                 Bitmap bmp = new Bitmap(form.Width, form.Height);
-                form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(form.Location, Point.Empty, bmp.Size);
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                 bmp.Dispose();
                 Console.WriteLine("已保存 " + path);

@@ -692,28 +692,13 @@ namespace GameFix.UI
         const int WM_NCLBUTTONDOWN = 0xA1;
         [DllImport("user32.dll")] static extern bool ReleaseCapture();
         [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
-        int _hit = 11;
+        // The non-client code sent on a press, e.g. HTRIGHT = 11 or HTBOTTOM = 15.
+        public int HitCode = 11;
 
         public EdgeGrip()
         {
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw
                      | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer, true);
-            Cursor = Cursors.SizeWE;
-        }
-
-        // HTLEFT 10, HTRIGHT 11, HTTOP 12, HTTOPLEFT 13, HTTOPRIGHT 14, HTBOTTOM 15,
-        // HTBOTTOMLEFT 16, HTBOTTOMRIGHT 17; the cursor follows the edge.
-        public int HitCode
-        {
-            get { return _hit; }
-            set
-            {
-                _hit = value;
-                if (value == 10 || value == 11) Cursor = Cursors.SizeWE;
-                else if (value == 12 || value == 15) Cursor = Cursors.SizeNS;
-                else if (value == 13 || value == 17) Cursor = Cursors.SizeNWSE;
-                else Cursor = Cursors.SizeNESW;
-            }
         }
 
         protected override void OnMouseDown(MouseEventArgs e)
@@ -722,7 +707,7 @@ namespace GameFix.UI
             Form f = FindForm();
             if (e.Button != MouseButtons.Left || f == null) return;
             ReleaseCapture();
-            SendMessage(f.Handle, WM_NCLBUTTONDOWN, (IntPtr)_hit, IntPtr.Zero);
+            SendMessage(f.Handle, WM_NCLBUTTONDOWN, (IntPtr)HitCode, IntPtr.Zero);
         }
 
         protected override void OnPaint(PaintEventArgs e)

@@ -122,7 +122,7 @@ namespace GameFix.UI
             else if (e.KeyCode==Keys.Return) Confirm();
         }
 
-        // 截图模式: 合成假候选,DrawToBitmap 即可
+        // 截图模式: 合成假候选,从屏幕截取窗口
         public static void CaptureForShot(string outDir)
         {
             var cand = new List<ExeCandidate>{
@@ -137,7 +137,7 @@ namespace GameFix.UI
                 // to a bitmap.
                 f.Show(); Application.DoEvents(); System.Threading.Thread.Sleep(250);
                 var bmp=new Bitmap(f.ClientSize.Width,f.ClientSize.Height);
-                f.DrawToBitmap(bmp,new Rectangle(0,0,bmp.Width,bmp.Height));
+                using (var g=Graphics.FromImage(bmp)) g.CopyFromScreen(f.Location,Point.Empty,bmp.Size);
                 var output=System.IO.Path.Combine(outDir,"shot-9-pick.png");
                 bmp.Save(output,System.Drawing.Imaging.ImageFormat.Png); bmp.Dispose(); f.Close();
                 Console.WriteLine("已保存 "+output);

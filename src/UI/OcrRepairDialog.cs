@@ -336,7 +336,7 @@ namespace GameFix.UI
                 Application.DoEvents();
                 Thread.Sleep(250);
                 Bitmap bmp = new Bitmap(dlg.ClientSize.Width, dlg.ClientSize.Height);
-                dlg.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(dlg.Location, Point.Empty, bmp.Size);
                 string path = Path.Combine(outDir, "shot-9-ocr.png");
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                 bmp.Dispose();

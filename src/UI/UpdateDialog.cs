@@ -371,7 +371,7 @@ namespace GameFix.UI
                 System.Threading.Thread.Sleep(250);
                 // Sized to ClientSize; with no border this equals the full 560x406 window.
                 Bitmap bmp = new Bitmap(dlg.ClientSize.Width, dlg.ClientSize.Height);
-                dlg.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(dlg.Location, Point.Empty, bmp.Size);
                 string path = System.IO.Path.Combine(outDir, "shot-7-update.png");
                 bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                 bmp.Dispose();
