@@ -29,6 +29,9 @@ namespace GameFix.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
+        /// <summary>Call first in a test that reaches the system, so the stand-in is in place.</summary>
+        public static void Ready() { }
+
         static void Copy(string from, string to)
         {
             Directory.CreateDirectory(to);
