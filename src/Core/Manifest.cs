@@ -173,6 +173,23 @@ namespace GameFix.Core
         }
 
         /// <summary>
+        /// Bank files and component files as bare file names: the names OCR matches a screenshot
+        /// against.
+        /// </summary>
+        public List<string> FileNames()
+        {
+            List<string> names = new List<string>();
+            if (dll_banks != null)
+                foreach (DllBank b in dll_banks)
+                    foreach (FileEntry f in b.files) names.Add(Path.GetFileName(f.path));
+            if (components != null)
+                foreach (Component c in components)
+                    if (c.files != null)
+                        foreach (FileEntry f in c.files) names.Add(Path.GetFileName(f.path));
+            return names;
+        }
+
+        /// <summary>
         /// Returns a sorted copy, leaving components untouched. It sorts by order, then by id
         /// ordinal, so equal orders still come out in the same sequence every time.
         /// </summary>

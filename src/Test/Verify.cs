@@ -63,17 +63,7 @@ namespace GameFix.Test
                 // Known names come from both the DLL banks and the component file lists, reduced
                 // to bare file names for matching. Without a manifest the list stays empty and
                 // extraction still runs.
-                List<string> names = new List<string>();
-                if (m != null)
-                {
-                    if (m.dll_banks != null)
-                        foreach (DllBank b in m.dll_banks)
-                            foreach (FileEntry f in b.files) names.Add(Path.GetFileName(f.path));
-                    if (m.components != null)
-                        foreach (Component c in m.components)
-                            if (c.files != null)
-                                foreach (FileEntry f in c.files) names.Add(Path.GetFileName(f.path));
-                }
+                List<string> names = m != null ? m.FileNames() : new List<string>();
                 Console.WriteLine("=== OCR 原文 ===");
                 Console.WriteLine(raw);
                 Console.WriteLine("=== 提取结果 ===");

@@ -137,9 +137,9 @@ namespace GameFix.UI
         {
             if (Manifest == null) return;
             Detector det = new Detector(AppPaths.LibraryRoot);
-            Components = det.ScanAll(Manifest);
-            if (GameContext != null)
-                foreach (Component c in Components) det.DetectForGame(c, GameContext);
+            if (GameContext == null) { Components = det.ScanAll(Manifest); return; }
+            Components = new List<Component>(Manifest.Ordered);
+            foreach (Component c in Components) det.DetectForGame(c, GameContext);
         }
 
         /// <summary>安装或卸载之后: 重新检测并刷新页面。</summary>
@@ -155,8 +155,7 @@ namespace GameFix.UI
         {
             GameContext = game;
             if (Manifest == null || game == null) return;
-            Detector det = new Detector(AppPaths.LibraryRoot);
-            foreach (Component c in Manifest.Ordered) det.DetectForGame(c, game);
+            ReloadComponents();
             if (preselect) Decision.Recommended(Manifest, game);
             Control scan;
             if (_pages.TryGetValue("scan", out scan)) ((ScanPage)scan).Reload();

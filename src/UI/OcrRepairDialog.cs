@@ -192,27 +192,9 @@ namespace GameFix.UI
             if (e.KeyCode == Keys.Escape) Close();
         }
 
-        /// <summary>
-        /// Bank files and component files of the manifest, as bare file names, the same list
-        /// DiagVerify.Ocr matches against.
-        /// </summary>
-        private static List<string> LibraryNames(Manifest m)
-        {
-            List<string> names = new List<string>();
-            if (m == null) return names;
-            if (m.dll_banks != null)
-                foreach (DllBank b in m.dll_banks)
-                    foreach (FileEntry f in b.files) names.Add(Path.GetFileName(f.path));
-            if (m.components != null)
-                foreach (Component c in m.components)
-                    if (c.files != null)
-                        foreach (FileEntry f in c.files) names.Add(Path.GetFileName(f.path));
-            return names;
-        }
-
         private void StartRecognize()
         {
-            List<string> names = LibraryNames(_main == null ? null : _main.Manifest);
+            List<string> names = _main != null && _main.Manifest != null ? _main.Manifest.FileNames() : new List<string>();
             // Recognition runs off the UI thread; results come back through SafeInvoke.
             Thread t = new Thread(delegate()
             {
@@ -292,21 +274,14 @@ namespace GameFix.UI
             foreach (Row r in _hits.Items)
             {
                 if (!r.Checked) continue;
-                string src = DllRepair.FindInBank(r.Hit.Name, want64);
-                if (src == null) { lacking.Add(r.Hit.Name); continue; }
-                string dest = Path.Combine(dir, r.Hit.Name);
-                try
-                {
-                    DllRepair.BackUp(dest);
-                    File.Copy(src, dest, true);
-                    copied.Add(r.Hit.Name);
-                    AppLog.Ok("截图识别修复: " + r.Hit.Name + " -> " + dest);
-                }
-                catch (Exception ex)
-                {
-                    failed.Add(r.Hit.Name);
-                    AppLog.Error("截图识别修复失败 " + r.Hit.Name + ": " + ex.Message);
-                }
+                DllRepair.RepairAction a = new DllRepair.RepairAction();
+                a.Dll = r.Hit.Name;
+                a.Source = DllRepair.FindInBank(a.Dll, want64);
+                a.Target = Path.Combine(dir, a.Dll);
+                if (a.Source == null) { lacking.Add(a.Dll); continue; }
+                DllRepair.BackUp(a.Target);
+                if (DllRepair.Apply(a)) { copied.Add(a.Dll); AppLog.Ok("截图识别修复: " + a.Dll + " -> " + a.Target); }
+                else failed.Add(a.Dll);
             }
             report = "已复制 " + copied.Count + " 个 DLL 到:\n" + dir;
             if (copied.Count > 0) report += "\n· " + string.Join("\n· ", copied.ToArray());
