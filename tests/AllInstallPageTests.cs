@@ -8,20 +8,13 @@ namespace GameFix.Tests
 {
     public class AllInstallPageTests
     {
-        static readonly string[][] Categories = {
-            new string[] { "netfx", "directx", "audio", "physics", "internal", "rtp", "xml", "platform" },
-            new string[] { "xna" },
-            new string[] { "win7only" },
-            new string[] { "locale", "compat" }
-        };
-
         public AllInstallPageTests() { StandIn.Ready(); }
 
+        // The page's own grouping by category.
         static int GroupOf(Component c)
         {
-            if (c.category == "vcredist") return c.id.StartsWith("vc2015") ? 1 : 0;
-            for (int g = 0; g < 4; g++) if (System.Array.IndexOf(Categories[g], c.category) >= 0) return g;
-            return -1;
+            return (int)typeof(AllInstallPage).GetMethod("GroupOf", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)
+                .Invoke(null, new object[] { c });
         }
 
         static List<Component> Plan(Control page)

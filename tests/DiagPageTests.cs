@@ -128,15 +128,10 @@ namespace GameFix.Tests
         public void DiagTestCommandPrintsTheMissingDlls()
         {
             string game = Game("Diag Command");
-            TextWriter was = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
             int code;
-            try { code = GameFix.Test.DiagVerify.Diag(game); }
-            finally { Console.SetOut(was); }
+            string text = StandIn.Output(delegate { return GameFix.Test.DiagVerify.Diag(game); }, out code);
 
             Assert.Equal(0, code);
-            string text = output.ToString();
             Assert.Contains("缺失=3", text);
             foreach (string dll in new string[] { "d3dx9_26.dll", "xlive.dll", "binkw32.dll" })
                 Assert.Matches(dll.Replace(".", "\\.") + " +缺失", text);

@@ -34,12 +34,7 @@ namespace GameFix.Tests
             Assert.True(OcrReader.Available, OcrReader.Reason);
             // The library names --ocrtest matches against: bank files and component files.
             Manifest m = Manifest.Load(AppPaths.ManifestPath);
-            List<string> names = new List<string>();
-            foreach (DllBank b in m.dll_banks)
-                foreach (FileEntry f in b.files) names.Add(Path.GetFileName(f.path));
-            foreach (Component c in m.components)
-                if (c.files != null)
-                    foreach (FileEntry f in c.files) names.Add(Path.GetFileName(f.path));
+            List<string> names = m.FileNames();
 
             string text = OcrReader.Recognize(image);
             List<OcrHit> hits = OcrReader.Extract(text, names);

@@ -84,6 +84,17 @@ namespace GameFix.Tests
             return done();
         }
 
+        /// <summary>Runs a console mode and returns what it printed.</summary>
+        public static string Output(Func<int> run, out int code)
+        {
+            TextWriter old = Console.Out;
+            StringWriter w = new StringWriter();
+            Console.SetOut(w);
+            try { code = run(); }
+            finally { Console.SetOut(old); }
+            return w.ToString();
+        }
+
         public static T Field<T>(object o, string name) where T : class
         {
             return o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o) as T;
