@@ -57,22 +57,39 @@ namespace GameFix.Tests
         public void FixAllCopiesTheBankDllsIntoTheGameFolderAndTheyThenShowAsPresent()
         {
             string game = Game("Diag FixAll");
-            using (MainForm form = new MainForm())
+            PeBuilder.Write(Path.Combine(game, "Game.exe"), false, "KERNEL32.dll", "d3dx9_26.dll", "xlive.dll", "binkw32.dll", "d3dx9_30.dll");
+            // A DLL only the loose bank folder holds is still out of the game's reach.
+            string bank = Path.Combine(AppPaths.DataRoot, "DirectX");
+            bool hadBank = Directory.Exists(bank);
+            string loose = Path.Combine(bank, "单DLL修复库", "x86", "d3dx9_30.dll");
+            Directory.CreateDirectory(Path.GetDirectoryName(loose));
+            File.WriteAllText(loose, "bank copy");
+            try
             {
-                DiagPage page = (DiagPage)form.ShowPageForShot("diag");
-                page.LoadExe(Path.Combine(game, "Game.exe"));
-                Timer timer;
-                List<string> boxes = StandIn.Answer(DialogResult.OK, out timer);
-                StandIn.Call(page, "FixAll");
-                timer.Stop();
+                using (MainForm form = new MainForm())
+                {
+                    DiagPage page = (DiagPage)form.ShowPageForShot("diag");
+                    page.LoadExe(Path.Combine(game, "Game.exe"));
+                    Assert.Contains("d3dx9_30.dll 缺失 修复库", Imports(page));
+                    Timer timer;
+                    List<string> boxes = StandIn.Answer(DialogResult.OK, out timer);
+                    StandIn.Call(page, "FixAll");
+                    timer.Stop();
 
-                Assert.True(File.Exists(Path.Combine(game, "d3dx9_26.dll")));
-                Assert.True(File.Exists(Path.Combine(game, "xlive.dll")));
-                Assert.False(File.Exists(Path.Combine(game, "binkw32.dll")));
-                Assert.Contains("已补齐 2 个 DLL", boxes[0]);
-                Assert.Contains("binkw32.dll", boxes[0]);
-                Assert.Contains("d3dx9_26.dll 正常 —", Imports(page));
-                Assert.Contains("xlive.dll 正常 —", Imports(page));
+                    Assert.True(File.Exists(Path.Combine(game, "d3dx9_26.dll")));
+                    Assert.True(File.Exists(Path.Combine(game, "xlive.dll")));
+                    Assert.True(File.Exists(Path.Combine(game, "d3dx9_30.dll")));
+                    Assert.False(File.Exists(Path.Combine(game, "binkw32.dll")));
+                    Assert.Contains("已补齐 3 个 DLL", boxes[0]);
+                    Assert.Contains("binkw32.dll", boxes[0]);
+                    Assert.Contains("d3dx9_26.dll 正常 —", Imports(page));
+                    Assert.Contains("xlive.dll 正常 —", Imports(page));
+                }
+            }
+            finally
+            {
+                if (hadBank) File.Delete(loose);
+                else Directory.Delete(bank, true);
             }
         }
 
@@ -94,12 +111,16 @@ namespace GameFix.Tests
                 Timer timer;
                 List<string> boxes = StandIn.Answer(DialogResult.Yes, out timer);
                 StandIn.Call(page, "FixRuntimes");
+                // Another exe picked while the runtimes install is not diagnosed on top of the install.
+                page.LoadExe(PeBuilder.Write(Path.Combine(game, "Other.exe"), true, "KERNEL32.dll"));
                 bool done = StandIn.WaitFor(delegate { return boxes.Exists(delegate(string b) { return b.Contains("运行库安装完成"); }); }, 60000);
                 timer.Stop();
                 AppLog.OnLine -= onLine;
 
                 Assert.True(done);
                 Assert.Contains("将安装以下 " + targets.Count + " 个运行库", boxes[0]);
+                Assert.Contains("正在安装运行库", boxes[1]);
+                Assert.Equal(Path.Combine(game, "Game.exe"), StandIn.Field<ImportInfo>(page, "_info").ExePath);
                 Assert.Contains("运行库安装完成: 成功 " + targets.Count + ", 失败 0", boxes[boxes.Count - 1]);
                 foreach (Component c in targets)
                     Assert.Contains(log, delegate(string l) { return l.Contains("OK") && l.Contains(c.name + " — "); });

@@ -79,6 +79,9 @@ namespace GameFix.Tests
                     Assert.DoesNotContain(Path.Combine(wow, "ucrtbase.dll"), ticked);
                     Assert.DoesNotContain(Path.Combine(wow, "d3dx9_43.dll"), listed);
                     Assert.DoesNotContain(Path.Combine(sys32, "ucrtbase.dll"), listed);
+                    // The arrow keys reach the list to move its row cursor, rather than moving focus away.
+                    Message down = Message.Create(list.Handle, 0x100 /* WM_KEYDOWN */, new System.IntPtr((int)Keys.Down), System.IntPtr.Zero);
+                    Assert.Equal(PreProcessControlState.MessageNeeded, list.PreProcessControlMessage(ref down));
 
                     Timer timer;
                     List<string> boxes = StandIn.Answer(DialogResult.Yes, out timer);

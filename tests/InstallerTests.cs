@@ -26,6 +26,19 @@ namespace GameFix.Tests
             InstallResult r = ins.Install(absent);
             Assert.False(r.Success);
             Assert.Contains("安装包不存在", r.Message);
+
+            // Online, a folder type keeps its folder even when a download of its web installer is cached.
+            Component web = new Component { id = "directx9_web", name = "DirectX 9", install_type = "dxsetup",
+                path = m.ComponentsById["directx9"].path, online_url = "https://download.example/dxwebsetup.exe" };
+            string cached = Path.Combine(AppPaths.DataRoot, "下载缓存", "directx9_web.exe");
+            Directory.CreateDirectory(Path.GetDirectoryName(cached));
+            File.WriteAllText(cached, "web installer");
+            try
+            {
+                InstallResult online = new Installer(AppPaths.LibraryRoot) { Source = PackageSource.Auto, Online = true }.Install(web);
+                Assert.True(online.Success, online.Message);
+            }
+            finally { File.Delete(cached); }
         }
 
         [Fact]

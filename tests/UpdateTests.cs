@@ -42,6 +42,11 @@ namespace GameFix.Tests
                 Assert.Null(Updater.Download(info, null, out error));
                 Assert.Contains("校验不通过", error);
                 Assert.False(File.Exists(file));
+                // A manifest without sha256 gives nothing to check the file against.
+                info.sha256 = null;
+                Assert.Null(Updater.Download(info, null, out error));
+                Assert.Contains("校验值", error);
+                Assert.False(File.Exists(file));
             }
             finally { http.Stop(); }
         }

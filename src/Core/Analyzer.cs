@@ -21,8 +21,8 @@ namespace GameFix.Core
         public List<string> Imports = new List<string>();   // 全部导入的 dll
         public List<string> Missing = new List<string>();   // 系统里找不到的
         /// <summary>
-        /// Only DLLs found outside the system directory are recorded here; system directory and
-        /// API-set hits are left out.
+        /// Only DLLs found outside the system directory are recorded here; system directory,
+        /// API-set and repair-library hits are left out.
         /// </summary>
         public Dictionary<string, string> ResolvedBy = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
@@ -112,7 +112,8 @@ namespace GameFix.Core
             foreach (string d2 in info.Imports)
             {
                 string where = ResolveWhere(d2, info.Is64, dir);
-                if (where == null) info.Missing.Add(d2);
+                // A bank copy is not where the game loads from, so it still counts as missing.
+                if (where == null || where == "修复库") info.Missing.Add(d2);
                 else if (!string.Equals(where, "系统目录", StringComparison.Ordinal)) info.ResolvedBy[d2] = where;
             }
             return info;
@@ -126,7 +127,8 @@ namespace GameFix.Core
 
         public static bool SystemHasDll(string dllName, bool want64, string appDir)
         {
-            return ResolveWhere(dllName, want64, appDir) != null;
+            string where = ResolveWhere(dllName, want64, appDir);
+            return where != null && where != "修复库";
         }
 
         /// <summary>
@@ -162,8 +164,8 @@ namespace GameFix.Core
             {
                 foreach (string d in dirs) { try { if (File.Exists(Path.Combine(d, dllName))) return "系统目录"; } catch { } }
             }
-            // WinSxS and repair-library hits get their own labels, so Analyze records them in
-            // ResolvedBy.
+            // WinSxS and repair-library hits get their own labels. Analyze records WinSxS hits in
+            // ResolvedBy and counts repair-library hits as missing.
             if (SxS.HasFile(dllName, want64)) return "WinSxS";
             try
             {

@@ -109,8 +109,10 @@ namespace GameFix.Core
                 AppLog.Warn("当前未联网, 自动改用离线包: " + c.name);
                 return null;
             }
-            // These types never install from an online package, even when online_url is set.
-            if (c.install_type == "manual" || c.install_type == "marker" || c.install_type == "dll") return null;
+            // These types never install from an online package, even when online_url is set. The
+            // folder types (dxsetup, msu, dll) need their folder, which a downloaded file is not.
+            if (c.install_type == "manual" || c.install_type == "marker" || c.install_type == "dll"
+                || c.install_type == "dxsetup" || c.install_type == "msu") return null;
 
             string cached = FindDownloaded(c);
             if (cached != null)

@@ -9,7 +9,7 @@ namespace GameFix.Core
         public string page;          // 说明页
         public string notes;         // 更新说明
         public long size;            // 字节
-        public string sha256;        // 完整性校验值 (可选)
+        public string sha256;        // 完整性校验值 (必需)
         public bool force;
     }
 }

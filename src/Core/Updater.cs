@@ -16,7 +16,7 @@ namespace GameFix.Core
     ///   "version": "0.9.0",
     ///   "url":     "…download address…",
     ///   "size":    7589888,
-    ///   "sha256":  "…optional…"
+    ///   "sha256":  "…required…"
     /// }
     /// </summary>
     public static class Updater
@@ -122,6 +122,11 @@ namespace GameFix.Core
             if (info == null || string.IsNullOrEmpty(info.url))
             {
                 error = "服务器没有提供下载地址";
+                return null;
+            }
+            if (string.IsNullOrEmpty(info.sha256))
+            {
+                error = "服务器没有提供校验值, 不能确认下载的文件";
                 return null;
             }
             try

@@ -55,13 +55,13 @@ namespace GameFix.Test {
 
         static int DropHandlerCount(Control c) {
             try {
-                // Reads the private event list of Component and the private DragDrop event key of
-                // Control. If either member cannot be found, the method returns -1 and the caller
-                // skips that control instead of failing.
-                FieldInfo evField = typeof(System.ComponentModel.Component).GetField("Events", BindingFlags.Instance | BindingFlags.NonPublic);
+                // Reads the protected event list property of Component and the private DragDrop
+                // event key of Control. If either member cannot be found, the method returns -1
+                // and the caller skips that control instead of failing.
+                PropertyInfo evProp = typeof(System.ComponentModel.Component).GetProperty("Events", BindingFlags.Instance | BindingFlags.NonPublic);
                 FieldInfo evKey = typeof(Control).GetField("EventDragDrop", BindingFlags.Static | BindingFlags.NonPublic);
-                if (evField == null || evKey == null) return -1;
-                System.ComponentModel.EventHandlerList list = evField.GetValue(c) as System.ComponentModel.EventHandlerList;
+                if (evProp == null || evKey == null) return -1;
+                System.ComponentModel.EventHandlerList list = evProp.GetValue(c, null) as System.ComponentModel.EventHandlerList;
                 // A null list means no handler was ever added, so the count is 0.
                 if (list == null) return 0;
                 Delegate d = list[evKey.GetValue(null)];

@@ -134,6 +134,13 @@ namespace GameFix.UI
             base.OnMouseWheel(e);
         }
 
+        protected override bool IsInputKey(Keys keyData)
+        {
+            // Up and Down move the row cursor here instead of moving focus to the next control.
+            if (keyData == Keys.Up || keyData == Keys.Down) return true;
+            return base.IsInputKey(keyData);
+        }
+
         protected override void OnKeyDown(KeyEventArgs e)
         {
             // _hover also serves as the keyboard cursor: Space toggles it, and Up and Down move

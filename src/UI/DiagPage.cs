@@ -19,6 +19,8 @@ namespace GameFix.UI
         FlatButton _pickBtn, _pickFolderBtn;
         ImportInfo _info;
         string _exeDir;
+        /// <summary>True while FixRuntimes' worker installs; Analyze waits for it to finish.</summary>
+        bool _installing;
         /// <summary>
         /// This holds only the Missing or Outdated components from the last AnalyzeRuntimes and is
         /// cleared at its start.
@@ -280,6 +282,14 @@ namespace GameFix.UI
             // Whitespace is trimmed before quotes, so a pasted "C:\...\game.exe" with its quotes
             // still resolves.
             string path = (_path.Text ?? "").Trim().Trim('"');
+            // A re-diagnosis would re-enable the install buttons and replace _info under the
+            // running worker.
+            if (_installing)
+            {
+                MessageBox.Show("正在安装运行库, 请等安装结束后再诊断。", "norletro - 游戏诊断",
+                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                return;
+            }
             if (path.Length == 0)
             {
                 MessageBox.Show("请先选择游戏主程序 exe。", "norletro - 游戏诊断",
@@ -595,6 +605,7 @@ namespace GameFix.UI
             // These stay disabled while the worker runs so a second install or a re-diagnosis
             // cannot start on top of it. They are re-enabled only inside the BeginInvoke callback.
             _fixRtBtn.Enabled = false; _fixDllBtn.Enabled = false; _analyzeBtn.Enabled = false;
+            _installing = true;
             _status.Text = "正在安装 " + targets.Count + " 个运行库…";
             AppLog.Info("补齐运行库开始: " + targets.Count + " 项");
 
@@ -620,6 +631,7 @@ namespace GameFix.UI
                 // which the worker never touches after this point.
                 BeginInvoke((MethodInvoker)(() =>
                 {
+                    _installing = false;
                     _fixRtBtn.Enabled = true;
                     _fixDllBtn.Enabled = _info != null && _info.Missing.Count > 0;
                     _analyzeBtn.Enabled = true;

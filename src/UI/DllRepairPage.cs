@@ -921,6 +921,9 @@ namespace GameFix.UI
                         // BankItem uses the same rule, so both tabs agree on a file's target
                         // folder.
                         bool is64 = file.path.Replace('\\', '/').IndexOf("/x64/", StringComparison.OrdinalIgnoreCase) >= 0;
+                        // A 32-bit system has no folder for 64-bit DLLs, so they are not offered;
+                        // the x86 copy of the same name would otherwise be overwritten in System32.
+                        if (is64 && syswow == null) continue;
                         // Example: "D3DX9_43.dll" under an x64 folder becomes "d3dx9_43.dll|64",
                         // and the same name elsewhere becomes "d3dx9_43.dll|32", so it is listed
                         // separately. For a duplicate, the first bank in manifest order wins and
