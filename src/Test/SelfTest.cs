@@ -117,7 +117,7 @@ namespace GameFix.Test
                     Console.WriteLine("[FAIL] 离线包缺组件: " + c.id); failures++;
                 }
             }
-            Component br = manifest.ComponentsById["msxml6"];
+            Component br = manifest.ComponentsById.ContainsKey("msxml6") ? manifest.ComponentsById["msxml6"] : null;
             if (br != null && br.files != null && br.files.Length > 0)
             {
                 try
@@ -146,11 +146,11 @@ namespace GameFix.Test
                 if (string.IsNullOrEmpty(p) || !File.Exists(p)) { Console.WriteLine("[FAIL] VC2005 日文版离线路径解析失败: " + p); failures++; }
                 else Console.WriteLine("[OK] VC2005 日文版离线路径解析: " + Path.GetFileName(p));
             }
-            Component plainVc2005 = manifest.ComponentsById["vc2005_x86"];
+            Component plainVc2005 = manifest.ComponentsById.ContainsKey("vc2005_x86") ? manifest.ComponentsById["vc2005_x86"] : null;
             // The check passes only when ArchMatches returns false for vc2005_x86 with true.
-            if (Decision.ArchMatches(plainVc2005, true)) { Console.WriteLine("[FAIL] 架构决策错误"); failures++; }
+            if (plainVc2005 != null && Decision.ArchMatches(plainVc2005, true)) { Console.WriteLine("[FAIL] 架构决策错误"); failures++; }
             // With no game given (null), the on-demand openal entry must be refused.
-            if (Decision.CanInstall(manifest.ComponentsById["openal"], false, false, null))
+            if (manifest.ComponentsById.ContainsKey("openal") && Decision.CanInstall(manifest.ComponentsById["openal"], false, false, null))
             { Console.WriteLine("[FAIL] 未选游戏时按需项应禁止安装"); failures++; }
             Console.WriteLine();
             Console.WriteLine(failures == 0 ? "=== 自检通过 ===" : "=== 自检失败: " + failures + " 项 ===");

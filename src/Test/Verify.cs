@@ -362,10 +362,11 @@ namespace GameFix.Test
             {
                 // Captures the whole form size. A failure is reported under its tag and the
                 // remaining shots still run.
-                Bitmap bmp = new Bitmap(form.Width, form.Height);
-                using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(form.Location, Point.Empty, bmp.Size);
-                bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
-                bmp.Dispose();
+                using (Bitmap bmp = new Bitmap(form.Width, form.Height))
+                {
+                    using (Graphics g = Graphics.FromImage(bmp)) g.CopyFromScreen(form.Location, Point.Empty, bmp.Size);
+                    bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                }
                 Console.WriteLine("已保存 " + path);
             }
             catch (Exception ex)

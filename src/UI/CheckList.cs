@@ -12,6 +12,7 @@ namespace GameFix.UI
     {
         private int _scroll;
         private int _hover = -1;
+        private Font _bold;
         private readonly ThinScrollBar _bar;
 
         /// <summary>
@@ -167,7 +168,8 @@ namespace GameFix.UI
             g.Clear(Theme.Card);
             // 12 px is kept clear for the bar only while it is visible.
             int w = Width - ((_bar != null && _bar.Visible) ? 12 : 0);
-            Font bold = MonoFont(9f);
+            if (_bold == null) _bold = MonoFont(9f);
+            Font bold = _bold;
             Font reg = Theme.Font(8f, FontStyle.Regular);
             Font chipFont = Theme.Font(7.5f);
 

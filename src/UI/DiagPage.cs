@@ -372,6 +372,7 @@ namespace GameFix.UI
             {
                 _rtTitle.Text = "游戏需要的运行库";
                 _fixRtBtn.Enabled = false;
+                _runtimes.EndUpdate();
                 return;
             }
 

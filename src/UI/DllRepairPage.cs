@@ -337,16 +337,19 @@ namespace GameFix.UI
             }
             try
             {
-                // The old image is detached before it is disposed, so the PictureBox never paints
-                // a disposed image. Image.FromStream needs its stream open for the image's
-                // lifetime, which is why the pixels go into a new Bitmap before the stream closes.
-                Image old = _preview.Image;
-                _preview.Image = null;
-                if (old != null) old.Dispose();
+                // The new image is decoded first, so a file that fails to decode leaves the old
+                // preview and path in place. The old image is detached before it is disposed, so
+                // the PictureBox never paints a disposed image. Image.FromStream needs its stream
+                // open for the image's lifetime, which is why the pixels go into a new Bitmap
+                // before the stream closes.
+                Image img;
                 // 用 FileStream 打开再复制, 避免 GDI+ 把文件一直锁死
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
                 using (Image src = Image.FromStream(fs))
-                    _preview.Image = new Bitmap(src);
+                    img = new Bitmap(src);
+                Image old = _preview.Image;
+                _preview.Image = img;
+                if (old != null) old.Dispose();
 
                 // The path, the preview and the run button are updated only after the image
                 // decoded.

@@ -498,6 +498,8 @@ namespace GameFix.UI
                 "即将卸载以下已勾选的运行库:\n\n" + names + "\n卸载后依赖这些运行库的游戏可能无法启动。确定继续吗?",
                 "老杨游戏运行库 - 卸载确认", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
             if (r != DialogResult.Yes) return;
+            _fixBtn.Enabled = false;
+            _installBtn.Enabled = false;
             _uninstallBtn.Enabled = false;
             var t = new System.Threading.Thread(delegate()
             {
@@ -513,6 +515,8 @@ namespace GameFix.UI
                 if (!IsHandleCreated) return;
                 BeginInvoke((MethodInvoker)delegate
                 {
+                    _fixBtn.Enabled = true;
+                    _installBtn.Enabled = true;
                     _uninstallBtn.Enabled = true;
                     string msg = string.Format("卸载完成: 成功 {0} 项, 跳过/失败 {1} 项", ok, skip);
                     ShowToast(msg);
