@@ -104,7 +104,7 @@ namespace GameFix
                 Application.SetCompatibleTextRenderingDefault(false);
                 UI.MainForm form = new UI.MainForm();
                 // 窗体显示后再清理旧版本并检查更新, 不拖慢 MainForm 构造
-                form.Shown += delegate(object sa, EventArgs sb)
+                form.Shown += delegate(object sender, EventArgs e)
                 {
                     Updater.CleanupOld();
                     form.StartUpdateCheck(false);
@@ -186,10 +186,10 @@ namespace GameFix.UI
             // to 0 puts group 0 first.
             for (int i = 3; i >= 0; i--)
             {
-                Panel card = new Panel { Dock = DockStyle.Top, Height = 104, BackColor = Theme.Card, Padding = new Padding(12, 10, 12, 6) };
-                // This must match the card Height: the paint handler fills the bottom 4 px with
-                // the page background to leave a gap between cards.
+                // The paint handler fills the bottom 4 px of the card with the page background to
+                // leave a gap between cards.
                 int cardH = 104;
+                Panel card = new Panel { Dock = DockStyle.Top, Height = cardH, BackColor = Theme.Card, Padding = new Padding(12, 10, 12, 6) };
                 card.Paint += delegate(object s, PaintEventArgs e)
                 {
                     using (SolidBrush bg = new SolidBrush(Theme.Bg))
@@ -486,10 +486,10 @@ namespace GameFix.UI
             int x = 2;
             for (int i = 0; i < _items.Length; i++)
             {
-                SizeF tw = TextRenderer.MeasureText(_items[i], Theme.Font(9.5f));
+                Size tw = TextRenderer.MeasureText(_items[i], Theme.Font(9.5f));
                 // Each cell is the text width plus 24, at least 56, with 6 px between cells from x
                 // = 2. For example, 40 px of text gives 64 wide, and the next cell starts at 72.
-                int w = Math.Max(56, (int)tw.Width + 24);
+                int w = Math.Max(56, tw.Width + 24);
                 r[i] = new Rectangle(x, 0, w, Height - 2);
                 x += w + 6;
             }

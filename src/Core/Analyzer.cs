@@ -109,12 +109,12 @@ namespace GameFix.Core
             // GetDirectoryName throws on invalid path characters; dir then stays null and the game
             // folder check is skipped.
             try { dir = Path.GetDirectoryName(exePath); } catch { }
-            foreach (string d2 in info.Imports)
+            foreach (string dll in info.Imports)
             {
-                string where = ResolveWhere(d2, info.Is64, dir);
+                string where = ResolveWhere(dll, info.Is64, dir);
                 // A bank copy is not where the game loads from, so it still counts as missing.
-                if (where == null || where == "修复库") info.Missing.Add(d2);
-                else if (!string.Equals(where, "系统目录", StringComparison.Ordinal)) info.ResolvedBy[d2] = where;
+                if (where == null || where == "修复库") info.Missing.Add(dll);
+                else if (!string.Equals(where, "系统目录", StringComparison.Ordinal)) info.ResolvedBy[dll] = where;
             }
             return info;
         }
@@ -234,22 +234,22 @@ namespace GameFix.Core
                 AppLog.Warn("从离线包查找 DLL 失败: " + ex.Message);
             }
             // 兼容旧工具与拆分目录
-            string[] bags = new string[] {
+            string[] legacyDirs = new string[] {
                 Path.Combine(Path.Combine(Path.Combine(AppPaths.DataRoot, "游戏平台"), "GFWL"), "xlive-dll"),
                 Path.Combine(Path.Combine(AppPaths.DataRoot, "VC运行库"), "VC2003"),
                 Path.Combine(Path.Combine(Path.Combine(AppPaths.DataRoot, "DLL修复库"), "UCRT"), want64 ? "x64" : "x86")
             };
-            foreach (string bag in bags)
+            foreach (string dir in legacyDirs)
             {
                 try
                 {
-                    string cand = Path.Combine(bag, dllName);
+                    string cand = Path.Combine(dir, dllName);
                     if (File.Exists(cand)) return cand;
                     // The bundle path defaults to the GFWL folder and is swapped by folder name
                     // for the other two.
                     string rel = AppPaths.DataPrefix + "游戏平台/GFWL/xlive-dll/" + dllName;
-                    if (bag.IndexOf("VC2003", StringComparison.OrdinalIgnoreCase) >= 0) rel = AppPaths.DataPrefix + "VC运行库/VC2003/" + dllName;
-                    if (bag.IndexOf("UCRT", StringComparison.OrdinalIgnoreCase) >= 0) rel = AppPaths.DataPrefix + "DLL修复库/UCRT/" + (want64 ? "x64" : "x86") + "/" + dllName;
+                    if (dir.IndexOf("VC2003", StringComparison.OrdinalIgnoreCase) >= 0) rel = AppPaths.DataPrefix + "VC运行库/VC2003/" + dllName;
+                    if (dir.IndexOf("UCRT", StringComparison.OrdinalIgnoreCase) >= 0) rel = AppPaths.DataPrefix + "DLL修复库/UCRT/" + (want64 ? "x64" : "x86") + "/" + dllName;
                     if (OfflineStore.HasFile(rel))
                     {
                         // The back slashes are turned into '/' again inside ExtractPrefix.

@@ -72,8 +72,6 @@ namespace GameFix.Core
         /// </summary>
         static OsInfo()
         {
-            _edition = "";
-            _build = "";
             var v = Environment.OSVersion.Version;
             int major = v.Major, minor = v.Minor;
 
@@ -236,7 +234,6 @@ namespace GameFix.Core
             var parts = s.Trim().Split(new[] { '.', '-', ' ' });
             if (parts.Length == 0) return false;
             int[] n = new int[4];
-            for (int i = 0; i < 4; i++) n[i] = 0;
             for (int i = 0; i < parts.Length && i < 4; i++)
             {
                 int x; if (!int.TryParse(parts[i], out x)) break; n[i] = x;
@@ -316,13 +313,13 @@ namespace GameFix.Core
 
         private static string ResolveRoot()
         {
-            string exe = AppDomain.CurrentDomain.BaseDirectory;
+            string baseDir = AppDomain.CurrentDomain.BaseDirectory;
             // The program directory and up to three parent levels, nearest first.
             string[] candidates = {
-                exe,
-                Path.GetFullPath(Path.Combine(exe, "..")),
-                Path.GetFullPath(Path.Combine(Path.Combine(exe, ".."), "..")),
-                Path.GetFullPath(Path.Combine(Path.Combine(Path.Combine(exe, ".."), ".."), "..")),
+                baseDir,
+                Path.GetFullPath(Path.Combine(baseDir, "..")),
+                Path.GetFullPath(Path.Combine(Path.Combine(baseDir, ".."), "..")),
+                Path.GetFullPath(Path.Combine(Path.Combine(Path.Combine(baseDir, ".."), ".."), "..")),
             };
             // The first candidate that passes any test wins. So a nearer folder with only a
             // components directory is chosen over a farther one that has RuntimeFiles.
@@ -341,7 +338,7 @@ namespace GameFix.Core
                 catch { }
             }
             // With no match the program directory is used, so the result is never null.
-            return exe;
+            return baseDir;
         }
 
         public static string LogPath
@@ -516,7 +513,7 @@ namespace GameFix.Core
                         {
                             for (int i = 0; ; i++)
                             {
-                                var entry = new StringBuilderName();
+                                var entry = new SubKeyEntry();
                                 int er = entry.Enum(h, i);
                                 // Any non-success result, including the end of the list, stops the
                                 // enumeration of this parent.
@@ -546,7 +543,7 @@ namespace GameFix.Core
         }
     }
 
-    internal class StringBuilderName
+    internal class SubKeyEntry
     {
         public string Name;
         [System.Runtime.InteropServices.DllImport("advapi32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]

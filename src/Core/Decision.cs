@@ -18,8 +18,8 @@ namespace GameFix.Core
             string arch = (c.arch ?? "").ToLowerInvariant();
             // Any arch containing '+' fits both bitnesses. An empty or unknown arch fits neither.
             if (arch.Contains("+")) return true;
-            if (game64) return arch == "x64" || arch == "x86+x64";
-            return arch == "x86" || arch == "x86+x64";
+            if (game64) return arch == "x64";
+            return arch == "x86";
         }
 
         public static string IncompatReason(Component c, bool hasGame, bool game64)

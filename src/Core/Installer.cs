@@ -69,13 +69,13 @@ namespace GameFix.Core
                     : OfflineStore.HasFile(c.path);
                 if (inStore)
                 {
-                    string ws = Path.Combine(Path.Combine(_root, AppPaths.DataFolder), "离线缓存");
+                    string offlineCache = Path.Combine(Path.Combine(_root, AppPaths.DataFolder), "离线缓存");
                     try
                     {
                         // If extraction throws, resolution stops with null and the download cache
                         // is not tried.
-                        OfflineStore.ExtractPrefix(c.path, ws);
-                        p = Path.Combine(ws, rel);
+                        OfflineStore.ExtractPrefix(c.path, offlineCache);
+                        p = Path.Combine(offlineCache, rel);
                     }
                     catch (Exception ex) { AppLog.Error("离线包释放失败: " + ex.Message); return null; }
                     present = File.Exists(p) || Directory.Exists(p);
@@ -89,8 +89,8 @@ namespace GameFix.Core
                 // id.msi, id.zip wins.
                 foreach (string ext in new[] { ".exe", ".msi", ".zip" })
                 {
-                    string cache = Path.Combine(Path.Combine(Path.Combine(_root, AppPaths.DataFolder), "下载缓存"), c.id + ext);
-                    if (File.Exists(cache)) { p = cache; break; }
+                    string cachedFile = Path.Combine(Path.Combine(Path.Combine(_root, AppPaths.DataFolder), "下载缓存"), c.id + ext);
+                    if (File.Exists(cachedFile)) { p = cachedFile; break; }
                 }
             }
             return p;

@@ -31,8 +31,8 @@ namespace GameFix.Core
             _probed = true;
             try
             {
-                string libRoot = AppPaths.DataRoot;
-                string ocrDir = Path.Combine(libRoot, "OCR");
+                string dataRoot = AppPaths.DataRoot;
+                string ocrDir = Path.Combine(dataRoot, "OCR");
                 string dll = Path.Combine(ocrDir, "Tesseract.dll");
                 string data = Path.Combine(ocrDir, "tessdata");
                 if (!File.Exists(dll) || !Directory.Exists(data) || !File.Exists(Path.Combine(data, "eng.traineddata")))
@@ -135,11 +135,11 @@ namespace GameFix.Core
         {
             var hits = new List<OcrHit>();
             if (string.IsNullOrEmpty(text)) return hits;
-            var allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var libSeen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var lib = new List<string>();
             if (libraryNames != null)
                 foreach (string n in libraryNames)
-                    if (!string.IsNullOrEmpty(n) && allowed.Add(n)) lib.Add(n.ToLowerInvariant());
+                    if (!string.IsNullOrEmpty(n) && libSeen.Add(n)) lib.Add(n.ToLowerInvariant());
             string fixedText = NormalizeChars(text);
             // Accepts l, L, I, i and 1 mixed up in the extension, so "xinput1_3.D1L", "d3dx9_43.dil"
             // and "msvcr80.DLL" match. The name part is 3 to 40 letters, digits, '_' or '-'.

@@ -146,8 +146,8 @@ namespace GameFix.Core
                     fs.Seek(e.LocalOffset, SeekOrigin.Begin);
                     byte[] h = br.ReadBytes(30);
                     if (h.Length != 30 || h[0] != 0x50 || h[1] != 0x4b) throw new InvalidDataException("离线包条目损坏");
-                    int nl = BitConverter.ToUInt16(h, 26), el = BitConverter.ToUInt16(h, 28);
-                    fs.Seek(nl + el, SeekOrigin.Current);
+                    int nameLen = BitConverter.ToUInt16(h, 26), extraLen = BitConverter.ToUInt16(h, 28);
+                    fs.Seek(nameLen + extraLen, SeekOrigin.Current);
                     using (FileStream output = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
                         // Size is the uncompressed size from the central directory. The

@@ -31,7 +31,6 @@ namespace GameFix.Core
                 r.Message = c == null ? "组件不存在" : "「" + c.name + "」没有登记卸载项, 请到控制面板卸载";
                 return r;
             }
-            StringBuilder note = new StringBuilder();
             foreach (string raw in c.uninstall)
             {
                 if (string.IsNullOrEmpty(raw)) continue;
@@ -39,7 +38,6 @@ namespace GameFix.Core
                 // A bare GUID gets braces, so " abc-…} " becomes "{abc-…}". A value already
                 // starting with "{" is left as is.
                 if (!guid.StartsWith("{")) guid = "{" + guid.Trim('{', '}') + "}";
-                note.Append(guid).Append(" ");
                 Guid parsed;
                 // Values that are not valid GUIDs are never placed on the msiexec command line.
                 if (!Guid.TryParse(guid, out parsed)) continue;

@@ -178,15 +178,11 @@ namespace GameFix.Core
                 return null;
             }
 
-            if (!string.IsNullOrEmpty(info.sha256))
+            if (!string.Equals(Sha256(path), info.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
             {
-                string got = Sha256(path);
-                if (!string.Equals(got, info.sha256.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    TryDelete(path);
-                    error = "下载的文件校验不通过, 已丢弃";
-                    return null;
-                }
+                TryDelete(path);
+                error = "下载的文件校验不通过, 已丢弃";
+                return null;
             }
             if (onPercent != null) onPercent(100);
             return path;
@@ -243,7 +239,7 @@ namespace GameFix.Core
         // ------------------------------------------------- apply-update entry
 
         /// <summary>
-        /// Runs as an extra GameFix process with --apply-update. Parents are passed on argv:
+        /// Runs as an extra GameFix process with --apply-update. Arguments are passed on argv:
         /// --apply-update &lt;oldPid&gt; &lt;targetExeFullPath&gt;
         /// It waits for the old process to exit, copies itself over target, relaunches.
         /// Returns process exit code.

@@ -11,7 +11,7 @@ namespace GameFix.Test
         /// Returns the number of failed checks, so 0 means everything passed. An unloadable
         /// manifest returns 1 straight away.
         /// </summary>
-        public static int Run(bool args_verbose)
+        public static int Run(bool verbose)
         {
             int failures = 0;
             Console.WriteLine("=== GameFix 自检 ===");
@@ -44,7 +44,7 @@ namespace GameFix.Test
             }
             Console.WriteLine("[OK] 检测引擎: ");
             foreach (DetectState s in counts.Keys)
-                Console.WriteLine("       " + Theme2Text(s) + " = " + counts[s]);
+                Console.WriteLine("       " + StateText(s) + " = " + counts[s]);
 
             // --- 抽样核查几个关键组件 ---
             string[] sample = { "vc2015_x86", "net48", "directx9", "gfwl", "vc2003_x86", "vc2005_jp_x86", "win7_ucrt" };
@@ -55,15 +55,15 @@ namespace GameFix.Test
                 Component c = manifest.ComponentsById.ContainsKey(id) ? manifest.ComponentsById[id] : null;
                 if (c == null) { Console.WriteLine("[FAIL] 组件不存在: " + id); failures++; continue; }
                 Console.WriteLine(string.Format("       {0,-14} {1,-10} {2}", id,
-                    Theme2Text(c.state), c.state_detail));
+                    StateText(c.state), c.state_detail));
             }
 
-            if (args_verbose)
+            if (verbose)
             {
                 Console.WriteLine();
                 Console.WriteLine("--- 完整清单明细 ---");
                 foreach (Component c in all)
-                    Console.WriteLine(string.Format("{0,-12} {1,-16} {2,-8} {3}", Theme2Text(c.state), c.id,
+                    Console.WriteLine(string.Format("{0,-12} {1,-16} {2,-8} {3}", StateText(c.state), c.id,
                         c.arch ?? "-", c.state_detail));
             }
 
@@ -117,21 +117,21 @@ namespace GameFix.Test
                     Console.WriteLine("[FAIL] 离线包缺组件: " + c.id); failures++;
                 }
             }
-            Component br = manifest.ComponentsById.ContainsKey("msxml6") ? manifest.ComponentsById["msxml6"] : null;
-            if (br != null && br.files != null && br.files.Length > 0)
+            Component msxml6 = manifest.ComponentsById.ContainsKey("msxml6") ? manifest.ComponentsById["msxml6"] : null;
+            if (msxml6 != null && msxml6.files != null && msxml6.files.Length > 0)
             {
                 try
                 {
                     // The msxml6 component is extracted into the cache, then its first file must
                     // exist and match the manifest SHA256. Any exception in this block, including
                     // from the xlive lookup, counts as a single failure.
-                    OfflineStore.ExtractPrefix(br.path, Path.Combine(AppPaths.DataRoot, "离线缓存"));
-                    string outPath = Path.Combine(Path.Combine(AppPaths.DataRoot, "离线缓存"), br.files[0].path.Replace('/', Path.DirectorySeparatorChar));
+                    OfflineStore.ExtractPrefix(msxml6.path, Path.Combine(AppPaths.DataRoot, "离线缓存"));
+                    string outPath = Path.Combine(Path.Combine(AppPaths.DataRoot, "离线缓存"), msxml6.files[0].path.Replace('/', Path.DirectorySeparatorChar));
                     if (!File.Exists(outPath)) throw new Exception("释放后文件不存在");
-                    if (OfflineStore.Sha256(outPath) != br.files[0].sha256) throw new Exception("释放后 SHA256 不一致");
-                    Console.WriteLine("[OK] 离线释放与 SHA256: " + br.id);
-                    string xl = DllRepair.FindInBank("xlive.dll", false);
-                    if (xl == null || !File.Exists(xl)) { Console.WriteLine("[FAIL] 离线 xlive 修复库不可用"); failures++; }
+                    if (OfflineStore.Sha256(outPath) != msxml6.files[0].sha256) throw new Exception("释放后 SHA256 不一致");
+                    Console.WriteLine("[OK] 离线释放与 SHA256: " + msxml6.id);
+                    string xlivePath = DllRepair.FindInBank("xlive.dll", false);
+                    if (xlivePath == null || !File.Exists(xlivePath)) { Console.WriteLine("[FAIL] 离线 xlive 修复库不可用"); failures++; }
                     else Console.WriteLine("[OK] 离线 DLL 修复来源: xlive.dll");
                 }
                 catch (Exception ex) { Console.WriteLine("[FAIL] 离线释放: " + ex.Message); failures++; }
@@ -160,7 +160,7 @@ namespace GameFix.Test
         /// <summary>
         /// Any state not listed prints as 未知.
         /// </summary>
-        private static string Theme2Text(DetectState s)
+        private static string StateText(DetectState s)
         {
             switch (s)
             {

@@ -37,9 +37,9 @@ namespace GameFix.Test {
                 form.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
                 // Pixels are sampled one pixel in from each top corner, so a one-pixel edge line
                 // does not decide the colour.
-                Color p00 = bmp.GetPixel(1, 1), p50 = bmp.GetPixel(bmp.Width - 2, 1);
+                Color topLeft = bmp.GetPixel(1, 1), topRight = bmp.GetPixel(bmp.Width - 2, 1);
                 System.Console.WriteLine(string.Format("      [{0}] 顶角像素 左上 #{1:X2}{2:X2}{3:X2} 右上 #{4:X2}{5:X2}{6:X2}",
-                    tag, p00.R, p00.G, p00.B, p50.R, p50.G, p50.B));
+                    tag, topLeft.R, topLeft.G, topLeft.B, topRight.R, topRight.G, topRight.B));
             }
             // True only when no system border is left on any side.
             return l == 0 && t == 0 && r == 0 && b == 0;
@@ -91,9 +91,7 @@ namespace GameFix.Test {
                     Application.DoEvents();
                     System.Console.WriteLine("[OK] 导航点击: " + b.Text);
                 }
-                foreach (Control c in form.Controls) {
-                    form.Refresh();
-                }
+                form.Refresh();
                 System.Console.WriteLine("[OK] 四个页面创建与切换通过");
                 if (typeof(AllInstallPage).GetField("_groups", BindingFlags.Instance | BindingFlags.NonPublic) == null) throw new Exception("全量安装页缺少分组控件");
                 form.ShowPage("all");
@@ -115,22 +113,22 @@ namespace GameFix.Test {
 
                 // DLL 修复页的三个入口: 截图识别, 按名查找, 扫描缺失。
                 using (DllRepairPage dr = new DllRepairPage(form)) {
-                    BindingFlags any = BindingFlags.Instance | BindingFlags.NonPublic;
-                    TabStrip tabs = typeof(DllRepairPage).GetField("_tabs", any).GetValue(dr) as TabStrip;
+                    BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic;
+                    TabStrip tabs = typeof(DllRepairPage).GetField("_tabs", flags).GetValue(dr) as TabStrip;
                     if (tabs == null || tabs.Items.Length != 3) throw new Exception("DLL 页缺少三入口标签(截图识别/按名查找/扫描缺失)");
-                    DropZone zone = typeof(DllRepairPage).GetField("_zone", any).GetValue(dr) as DropZone;
-                    FlatButton runBtn = typeof(DllRepairPage).GetField("_runBtn", any).GetValue(dr) as FlatButton;
-                    CheckList scanList = typeof(DllRepairPage).GetField("_scanList", any).GetValue(dr) as CheckList;
-                    FlatButton scanFix = typeof(DllRepairPage).GetField("_scanFix", any).GetValue(dr) as FlatButton;
-                    FlatButton fixGameBtn = typeof(DllRepairPage).GetField("_fixGameBtn", any).GetValue(dr) as FlatButton;
+                    DropZone zone = typeof(DllRepairPage).GetField("_zone", flags).GetValue(dr) as DropZone;
+                    FlatButton runBtn = typeof(DllRepairPage).GetField("_runBtn", flags).GetValue(dr) as FlatButton;
+                    CheckList scanList = typeof(DllRepairPage).GetField("_scanList", flags).GetValue(dr) as CheckList;
+                    FlatButton scanFix = typeof(DllRepairPage).GetField("_scanFix", flags).GetValue(dr) as FlatButton;
+                    FlatButton fixGameBtn = typeof(DllRepairPage).GetField("_fixGameBtn", flags).GetValue(dr) as FlatButton;
                     if (zone == null || runBtn == null) throw new Exception("DLL 页截图识别入口缺失");
                     if (scanList == null || scanFix == null) throw new Exception("DLL 页扫描缺失入口缺失");
                     if (fixGameBtn == null) throw new Exception("DLL 页缺少按游戏补齐按钮");
                     // 切到“扫描缺失”, 确认它给出扫描结论。
                     tabs.SelectedIndex = 2;
                     Application.DoEvents();
-                    Panel paneScan = typeof(DllRepairPage).GetField("_paneScan", any).GetValue(dr) as Panel;
-                    Label scanSummary = typeof(DllRepairPage).GetField("_scanSummary", any).GetValue(dr) as Label;
+                    Panel paneScan = typeof(DllRepairPage).GetField("_paneScan", flags).GetValue(dr) as Panel;
+                    Label scanSummary = typeof(DllRepairPage).GetField("_scanSummary", flags).GetValue(dr) as Label;
                     if (paneScan == null || !paneScan.Visible) throw new Exception("扫描缺失页没有切出来");
                     // The summary must contain one of the two verdict phrases, either the
                     // "missing" wording or the "all present" wording.
@@ -223,8 +221,8 @@ namespace GameFix.Test {
                 Application.DoEvents();
                 string cur = typeof(MainForm).GetField("_current", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form) as string;
                 if (cur != "diag") throw new Exception("拖入文件夹后没有切到游戏诊断页, 当前=" + cur);
-                RoundTextBox path = typeof(DiagPage).GetField("_path", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(diag) as RoundTextBox;
-                string picked = path == null ? "" : path.Text;
+                RoundTextBox pathBox = typeof(DiagPage).GetField("_path", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(diag) as RoundTextBox;
+                string picked = pathBox == null ? "" : pathBox.Text;
                 if (!picked.EndsWith("LegacyGameDemo.exe", StringComparison.OrdinalIgnoreCase)) throw new Exception("拖入文件夹后没有自动选中主程序, 实际=" + picked);
                 DarkListView imports = typeof(DiagPage).GetField("_imports", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(diag) as DarkListView;
                 // A non-empty import list shows that diagnosis started on its own after the drop.
@@ -306,9 +304,9 @@ namespace GameFix.Test {
                 GetWindowRect(form.Handle, out formWin);
                 GetClientRect(form.Handle, out formClient);
                 ClientToScreen(form.Handle, ref orgNow);
-                int g0 = orgNow.X - formWin.Left, g1 = orgNow.Y - formWin.Top;
-                int g2 = formWin.Right - (orgNow.X + formClient.Right), g3 = formWin.Bottom - (orgNow.Y + formClient.Bottom);
-                if (g0 != 0 || g1 != 0 || g2 != 0 || g3 != 0) throw new Exception(string.Format("客户区没有铺满窗口, 残留系统边框 L{0} T{1} R{2} B{3}", g0, g1, g2, g3));
+                int gapLeft = orgNow.X - formWin.Left, gapTop = orgNow.Y - formWin.Top;
+                int gapRight = formWin.Right - (orgNow.X + formClient.Right), gapBottom = formWin.Bottom - (orgNow.Y + formClient.Bottom);
+                if (gapLeft != 0 || gapTop != 0 || gapRight != 0 || gapBottom != 0) throw new Exception(string.Format("客户区没有铺满窗口, 残留系统边框 L{0} T{1} R{2} B{3}", gapLeft, gapTop, gapRight, gapBottom));
                 System.Console.WriteLine("[OK] 客户区铺满窗口, 无系统边框 (顶部不会出现灰边)");
 
                 // 更新源与版本比较
@@ -368,9 +366,9 @@ namespace GameFix.Test {
                 Control uGrand = uParent == null ? null : uParent.Parent;
                 System.Console.WriteLine(string.Format("      客户区 {0} | 标题栏 {1} | 侧栏 {2} | 底部容器 {3} | 检查更新 {4}",
                     form.Width + "x" + form.Height, title.Bounds, uGrand == null ? "?" : uGrand.Bounds.ToString(), uParent == null ? "?" : uParent.Bounds.ToString(), uLink.Bounds));
-                RECT r10;
-                GetClientRect(form.Handle, out r10);
-                System.Console.WriteLine(string.Format("      [诊断] Size={0} ClientSize={1} Win32客户区={2}x{3}", form.Size, form.ClientSize, r10.Right - r10.Left, r10.Bottom - r10.Top));
+                RECT clientRect;
+                GetClientRect(form.Handle, out clientRect);
+                System.Console.WriteLine(string.Format("      [诊断] Size={0} ClientSize={1} Win32客户区={2}x{3}", form.Size, form.ClientSize, clientRect.Right - clientRect.Left, clientRect.Bottom - clientRect.Top));
                 // Converts the link's bottom into form coordinates by adding the parent's and
                 // grandparent's offsets. For example, bottom 30 + parent top 600 + grandparent top
                 // 40 = 670.
@@ -383,16 +381,16 @@ namespace GameFix.Test {
                 form.Size = new Size(1080, 700);
                 Application.DoEvents();
                 ProbeEdges(form, "模态框之前");
-                UpdateInfo probeU = new UpdateInfo();
-                probeU.version = "9.9.9"; probeU.page = "https://updates.example/gamefix/"; probeU.notes = "诊断用";
-                using (UpdateDialog dlg3 = new UpdateDialog(probeU, form.CurrentVersion)) {
+                UpdateInfo probeInfo = new UpdateInfo();
+                probeInfo.version = "9.9.9"; probeInfo.page = "https://updates.example/gamefix/"; probeInfo.notes = "诊断用";
+                using (UpdateDialog dlg = new UpdateDialog(probeInfo, form.CurrentVersion)) {
                     // 400ms 后自动关掉
                     System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer();
                     // The timer stops first so the handler runs only once. Close ends the
                     // ShowDialog call below, so the test never waits on user input.
-                    closer.Interval = 400; closer.Tick += delegate { closer.Stop(); dlg3.Close(); };
+                    closer.Interval = 400; closer.Tick += delegate { closer.Stop(); dlg.Close(); };
                     closer.Start();
-                    dlg3.ShowDialog(form);
+                    dlg.ShowDialog(form);
                     closer.Dispose();
                 }
                 Application.DoEvents(); form.PerformLayout(); Application.DoEvents();

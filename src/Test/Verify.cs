@@ -88,15 +88,14 @@ namespace GameFix.Test
             string exe = target;
             if (Directory.Exists(target))
             {
-                List<ExeCandidate> c = GameFix.Core.GameScanner.Find(target);
-                if (c.Count == 0) { Console.WriteLine("这个文件夹里没有可用的 exe"); return 1; }
-                exe = c[0].Path;
+                List<ExeCandidate> cands = GameScanner.Find(target);
+                if (cands.Count == 0) { Console.WriteLine("这个文件夹里没有可用的 exe"); return 1; }
                 // 32/64 位双版本场景：按本机位数二次挑
-                ExeCandidate pick = c[0];
+                ExeCandidate pick = cands[0];
                 string tieNote = "";
-                if (!GameFix.Core.GameScanner.IsConfident(c))
+                if (!GameScanner.IsConfident(cands))
                 {
-                    ExeCandidate tie = GameFix.Core.GameScanner.PickSameProgram(c);
+                    ExeCandidate tie = GameScanner.PickSameProgram(cands);
                     if (tie != null) { pick = tie; tieNote = "  (同名 32/64 位两份, 按本机位数选)"; }
                 }
                 exe = pick.Path;
@@ -172,7 +171,7 @@ namespace GameFix.Test
             {
                 if (!File.Exists(t)) { Console.WriteLine("跳过(不存在): " + t); continue; }
                 ImportInfo info = PeReader.Read(t);
-                Console.WriteLine(String.Format("{0}", Path.GetFileName(t)));
+                Console.WriteLine(Path.GetFileName(t));
                 Console.WriteLine("   架构=" + info.Machine + " 子系统=" + info.Subsystem
                     + " 依赖数=" + info.Imports.Count + " .NET=" + info.IsDotNet);
                 Console.WriteLine("   导入: " + String.Join(", ", info.Imports.ToArray()));
