@@ -216,7 +216,7 @@ namespace GameFix.UI
                 g.SetClip(clip);
                 // Saves the rounded-card clip so the header can be drawn with it after rows are
                 // clipped to the area below the header.
-                GraphicsState scrollClip = g.Save();
+                GraphicsState cardClip = g.Save();
                 // Keeps rows scrolled upward from painting over the header.
                 g.SetClip(new Rectangle(0, _headerH, Width, Math.Max(0, Height - _headerH)), CombineMode.Intersect);
                 int y = _headerH + 3 - _scroll;
@@ -265,7 +265,7 @@ namespace GameFix.UI
                         cx += col.Width;
                     }
                 }
-                g.Restore(scrollClip);
+                g.Restore(cardClip);
                 // header text
                 Font hf = Theme.Font(8.5f, FontStyle.Bold);
                 int hx = 14;

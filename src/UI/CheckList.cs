@@ -12,7 +12,7 @@ namespace GameFix.UI
     {
         private int _scroll;
         private int _hover = -1;
-        private Font _bold;
+        private Font _titleFont;
         private readonly ThinScrollBar _bar;
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace GameFix.UI
             BackColor = Theme.Card;
             TabStop = true;
             _bar = new ThinScrollBar { Visible = false, BackColor = Theme.Card };
-            _bar.Scroll += (a, b) => { _scroll = _bar.Value; Invalidate(); };
+            _bar.Scroll += (s, e) => { _scroll = _bar.Value; Invalidate(); };
             Controls.Add(_bar);
         }
 
@@ -168,8 +168,7 @@ namespace GameFix.UI
             g.Clear(Theme.Card);
             // 12 px is kept clear for the bar only while it is visible.
             int w = Width - ((_bar != null && _bar.Visible) ? 12 : 0);
-            if (_bold == null) _bold = MonoFont(9f);
-            Font bold = _bold;
+            if (_titleFont == null) _titleFont = MonoFont(9f);
             Font reg = Theme.Font(8f, FontStyle.Regular);
             Font chipFont = Theme.Font(7.5f);
 
@@ -210,7 +209,7 @@ namespace GameFix.UI
                 string chip = ChipOf != null ? ChipOf(item) : null;
                 // Layout runs right to left: chip, then meta 12 px before it, then the title
                 // clipped 12 px before the meta.
-                int chipW = w - 10;    // left edge of the chip, or the right edge when none
+                int chipLeft = w - 10;    // left edge of the chip, or the right edge when none
                 if (!string.IsNullOrEmpty(chip))
                 {
                     SizeF sz = g.MeasureString(chip, chipFont);
@@ -222,11 +221,11 @@ namespace GameFix.UI
                     Theme.FillRounded(g, cr, Theme.Soft(cc), 6);
                     TextRenderer.DrawText(g, chip, chipFont, cr, cc,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-                    chipW = cr.X;
+                    chipLeft = cr.X;
                 }
 
                 string meta = MetaOf != null ? MetaOf(item) : null;
-                int metaRight = chipW - 12;     // right edge the title is clipped against
+                int metaRight = chipLeft - 12;     // right edge the title is clipped against
                 if (!string.IsNullOrEmpty(meta))
                 {
                     SizeF sz = g.MeasureString(meta, reg);
@@ -237,7 +236,7 @@ namespace GameFix.UI
 
                 // Without TextOf the row shows ToString(), or "" for a null item.
                 string title = TextOf != null ? TextOf(item) : (item == null ? "" : item.ToString());
-                Theme.DrawClipped(g, title, Theme.Text, bold,
+                Theme.DrawClipped(g, title, Theme.Text, _titleFont,
                     new RectangleF(32, y + 7, Math.Max(40, metaRight - 32), 20));
 
                 using (Pen p = new Pen(Theme.BorderSoft))

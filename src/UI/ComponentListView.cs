@@ -45,7 +45,7 @@ namespace GameFix.UI
             BackColor = Theme.Bg;
             Font = Theme.Font(9f);
             _vbar = new ThinScrollBar { Visible = false, BackColor = Theme.Card };
-            _vbar.Scroll += (a, b) => { _scroll = _vbar.Value; Invalidate(); };
+            _vbar.Scroll += (s, e) => { _scroll = _vbar.Value; Invalidate(); };
             Controls.Add(_vbar);
             DoubleBuffered = true;
         }
@@ -196,9 +196,9 @@ namespace GameFix.UI
                 if (c.IsManual || c.state == DetectState.NotApplicable) return;
                 if (!c.AppliesToCurrentOs) return;
                 // Without a game context, the game counts as not 64-bit.
-                bool ctx = _main.GameContext != null;
-                bool g64 = ctx && _main.GameContext.Is64;
-                if (!Decision.UserCanApply(c, ctx, g64)) return;
+                bool hasGame = _main.GameContext != null;
+                bool game64 = hasGame && _main.GameContext.Is64;
+                if (!Decision.UserCanApply(c, hasGame, game64)) return;
                 c.selected = !c.selected;
                 Invalidate();
                 if (SelectionChanged != null)
@@ -340,17 +340,17 @@ namespace GameFix.UI
             string desc = string.IsNullOrEmpty(c.decision_reason) ? c.state_detail : c.decision_reason;
             // When the size column is shown, 92 px is kept clear on the right for it, otherwise 8.
             // The text width never drops below 60 px.
-            int size = (w >= 760 && c.total_size > 0) ? 92 : 8;
+            int rightReserve = (w >= 760 && c.total_size > 0) ? 92 : 8;
             Theme.DrawClipped(g, desc, Theme.TextDim, Theme.Font(8f),
-                new RectangleF(DescX, ry + (_rowH - 18) / 2, Math.Max(60, w - DescX - size), 20));
+                new RectangleF(DescX, ry + (_rowH - 18) / 2, Math.Max(60, w - DescX - rightReserve), 20));
 
             // size
             if (c.total_size > 0 && w >= 760)
             {
-                string sz = Util.FormatSize(c.total_size);
+                string sizeText = Util.FormatSize(c.total_size);
                 Font f = Theme.Font(8f);
-                SizeF ssz = g.MeasureString(sz, f);
-                Theme.DrawString(g, sz, f, Theme.Muted, w - 16 - ssz.Width, ry + (_rowH - 16) / 2);
+                SizeF textSize = g.MeasureString(sizeText, f);
+                Theme.DrawString(g, sizeText, f, Theme.Muted, w - 16 - textSize.Width, ry + (_rowH - 16) / 2);
             }
         }
     }

@@ -80,9 +80,9 @@ namespace GameFix.UI
             {
                 // The labels stretch to the bar's right edge with a minimum of 80. For example, a
                 // 900-pixel bar gives 900 − 548 − 4 = 348.
-                int wf = Math.Max(80, bar.ClientSize.Width - _status.Left - 4);
-                _status.Width = wf;
-                _summary.Width = wf;
+                int labelWidth = Math.Max(80, bar.ClientSize.Width - _status.Left - 4);
+                _status.Width = labelWidth;
+                _summary.Width = labelWidth;
             };
 
             var mid = new Panel { Dock = DockStyle.Fill, BackColor = Theme.Bg };
@@ -449,7 +449,6 @@ namespace GameFix.UI
             string key = u > 0 ? id.Substring(0, u) : id;
             // The "net_" prefix is folded into the key "netfx".
             if (key == "net") return "netfx";
-            if (key == "win7") return "win7";
             return key;
         }
 
@@ -522,7 +521,7 @@ namespace GameFix.UI
             if (d == "xlive.dll") return "Games for Windows LIVE";
             if (d == "openal32.dll") return "OpenAL 音频库";
             if (d == "physxcore.dll") return "NVIDIA PhysX 物理引擎";
-            if (d == "quartz.dll" || d.StartsWith("quartz")) return "DirectShow 视频播放";
+            if (d.StartsWith("quartz")) return "DirectShow 视频播放";
             if (d.StartsWith("ir50") || d.StartsWith("iv50")) return "Indeo 视频解码(需自备)";
             if (d == "winmm.dll" || d == "mmsystem.dll") return "Windows 多媒体, 系统自带";
             return "";
@@ -637,10 +636,10 @@ namespace GameFix.UI
                     _fixDllBtn.Enabled = _info != null && _info.Missing.Count > 0;
                     _analyzeBtn.Enabled = true;
                     _status.Text = "";
-                    string msg2 = string.Format("运行库安装完成: 成功 {0}, 失败 {1}", ok, targets.Count - ok);
-                    if (errors.Count > 0) msg2 += "\n\n失败原因:\n· " + Join(errors, 4);
+                    string msg = string.Format("运行库安装完成: 成功 {0}, 失败 {1}", ok, targets.Count - ok);
+                    if (errors.Count > 0) msg += "\n\n失败原因:\n· " + Join(errors, 4);
                     AppLog.Ok(string.Format("补齐运行库结束: 成功 {0}, 失败 {1}", ok, targets.Count - ok));
-                    MessageBox.Show(msg2, "norletro - 补齐运行库", MessageBoxButtons.OK,
+                    MessageBox.Show(msg, "norletro - 补齐运行库", MessageBoxButtons.OK,
                         errors.Count > 0 ? MessageBoxIcon.Warning : MessageBoxIcon.Information);
                     // This runs before AnalyzeRuntimes, which rebuilds the runtime list from
                     // _main.Manifest. The unconditional Enabled = true above is then reset from

@@ -936,14 +936,14 @@ namespace GameFix.UI
                         total++;
 
                         // x64 查 System32, x86 查 SysWOW64(没有则查 System32)
-                        string appearDir = is64 ? sys32 : (syswow ?? sys32);
+                        string checkDir = is64 ? sys32 : (syswow ?? sys32);
                         // The fallback to System32 applies only when there is no SysWOW64 path at
                         // all, not when the file is absent from SysWOW64.
                         bool present;
-                        // Path.Combine throws when appearDir is null or the name holds invalid
+                        // Path.Combine throws when checkDir is null or the name holds invalid
                         // path characters. Such an entry is skipped without notice, yet it is
                         // still counted in total.
-                        try { present = File.Exists(Path.Combine(appearDir, name)); }
+                        try { present = File.Exists(Path.Combine(checkDir, name)); }
                         catch { continue; }
                         if (present) continue;
 
@@ -957,7 +957,7 @@ namespace GameFix.UI
                     }
                 }
             }
-            _scanList.SetItems(_scanItems.ConvertAll(delegate(DllItem d) { return (object)d; }));
+            _scanList.SetItems(_scanItems);
             // This is set even when the manifest has no banks, so switching back to the tab never
             // rescans. Only the rescan button and FixScan scan again.
             _scanDone = true;

@@ -19,7 +19,7 @@ namespace GameFix.UI
         static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
         const int WM_NCLBUTTONDOWN = 0xA1; const int HTCAPTION = 0x2;
 
-        SimpleList _ui;
+        SimpleList _list;
         FlatButton _okBtn, _cancelBtn;
         public ExeCandidate Picked;
 
@@ -57,51 +57,51 @@ namespace GameFix.UI
             var card = new Panel{ Location=new Point(26,82), Size=new Size(588,296), BackColor=Theme.Card };
             card.Paint += (s,e)=>{ Theme.Prepare(e.Graphics); Theme.FillRounded(e.Graphics, new Rectangle(0,0,card.Width,card.Height), Theme.Card, 8); Theme.DrawRounded(e.Graphics, new Rectangle(0,0,card.Width-1,card.Height-1), Theme.Border, 8, 1); };
             // The 1 px inset keeps the list from covering the card's drawn border.
-            _ui = new SimpleList{ Bounds = new Rectangle(1,1,card.Width-2, card.Height-2), RowHeight=46 };
+            _list = new SimpleList{ Bounds = new Rectangle(1,1,card.Width-2, card.Height-2), RowHeight=46 };
             // Three spaces stand in for "★ " so the paths of unmarked rows line up.
-            _ui.TextOf = o => { var c=o as ExeCandidate; return c==null? "" : (c.Recommended ? "★ " : "   ") + c.RelPath; };
-            _ui.RightOf= o => { var c=o as ExeCandidate; return c==null? "" : c.Note; };
-            _ui.ItemActivated += (a,b)=> Confirm();
-            card.Controls.Add(_ui);
+            _list.TextOf = o => { var c=o as ExeCandidate; return c==null? "" : (c.Recommended ? "★ " : "   ") + c.RelPath; };
+            _list.RightOf= o => { var c=o as ExeCandidate; return c==null? "" : c.Note; };
+            _list.ItemActivated += (s,e)=> Confirm();
+            card.Controls.Add(_list);
             Controls.Add(card);
 
             var hint = new Label{ Text="实在认不出来: 先双击根目录里最大的那个; 还不行就把游戏目录名发我。", Font=Theme.Font(8.5f, FontStyle.Regular), ForeColor=Theme.Muted, AutoSize=false, Size=new Size(588,20), Location=new Point(26,388), BackColor=Color.Transparent};
             Controls.Add(hint);
 
             _cancelBtn = new FlatButton{ Text="取消", Location=new Point(390,414), Size=new Size(96,36) };
-            _cancelBtn.Click += (a,b)=>{ DialogResult=DialogResult.Cancel; Close(); };
+            _cancelBtn.Click += (s,e)=>{ DialogResult=DialogResult.Cancel; Close(); };
             Controls.Add(_cancelBtn);
 
             _okBtn = new FlatButton{ Text="诊断这个", Primary=true, Location=new Point(494,414), Size=new Size(120,36) };
-            _okBtn.Click += (a,b)=> Confirm();
+            _okBtn.Click += (s,e)=> Confirm();
             Controls.Add(_okBtn);
 
             // 第一个候选标为推荐,最多列出 60 个
-            var sorted = new List<ExeCandidate>(list);
+            var shown = new List<ExeCandidate>(list);
             // No sorting happens here, so the recommendation is whichever candidate the caller put
             // first. The copy holds the caller's own objects, so setting Recommended also marks
             // the caller's item.
-            if (sorted.Count>0) sorted[0].Recommended = true;
+            if (shown.Count>0) shown[0].Recommended = true;
             // The cap keeps the first 60, so the recommended item at index 0 always survives it.
-            if (sorted.Count>60) sorted = sorted.GetRange(0,60);
+            if (shown.Count>60) shown = shown.GetRange(0,60);
 
-            _ui.Items.Clear();
-            foreach (var c in sorted) _ui.Items.Add(c);
+            _list.Items.Clear();
+            foreach (var c in shown) _list.Items.Add(c);
             // Preselecting index 0 lets the user confirm the recommendation straight away. With no
             // candidates the list is disabled, and Confirm leaves the dialog open because nothing
             // is picked.
-            _ui.SelectedIndex = 0; _ui.Enabled = sorted.Count>0;
+            _list.SelectedIndex = 0; _list.Enabled = shown.Count>0;
         }
 
         void Confirm()
         {
             // Picked is overwritten before the check, so an empty selection leaves it null and the
             // dialog stays open.
-            Picked = _ui.SelectedItem as ExeCandidate;
+            Picked = _list.SelectedItem as ExeCandidate;
             if (Picked==null) return;
             DialogResult = DialogResult.OK; Close();
         }
-        protected override void OnShown(EventArgs e){ base.OnShown(e); if (_ui!=null) _ui.Focus(); }
+        protected override void OnShown(EventArgs e){ base.OnShown(e); if (_list!=null) _list.Focus(); }
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g=e.Graphics; Theme.Prepare(g); g.Clear(Theme.Panel);

@@ -27,7 +27,7 @@ namespace GameFix.UI
         }
 
         private readonly MainForm _main;
-        private readonly string _image;
+        private readonly string _imagePath;
 
         private CheckList _hits;
         private RoundTextBox _target;
@@ -39,7 +39,7 @@ namespace GameFix.UI
         public OcrRepairDialog(MainForm main, string imagePath)
         {
             _main = main;
-            _image = imagePath;
+            _imagePath = imagePath;
 
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterParent;
@@ -74,7 +74,7 @@ namespace GameFix.UI
 
             _status = new Label();
             // Without an image the line shows whether OCR can run here.
-            if (_image != null) _status.Text = "正在识别截图…";
+            if (_imagePath != null) _status.Text = "正在识别截图…";
             else _status.Text = OcrReader.Available ? "OCR 状态: 可用" : "OCR 不可用: " + OcrReader.Reason;
             _status.Font = Theme.Font(9f, FontStyle.Regular);
             _status.ForeColor = Theme.TextDim;
@@ -160,7 +160,7 @@ namespace GameFix.UI
         {
             base.OnShown(e);
             // Started here, not in the constructor, because BeginInvoke needs the window handle.
-            if (_image != null) StartRecognize();
+            if (_imagePath != null) StartRecognize();
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -200,7 +200,7 @@ namespace GameFix.UI
             {
                 try
                 {
-                    List<OcrHit> hits = OcrReader.Extract(OcrReader.Recognize(_image), names);
+                    List<OcrHit> hits = OcrReader.Extract(OcrReader.Recognize(_imagePath), names);
                     SafeInvoke(new MethodInvoker(delegate { ShowHits(hits); }));
                 }
                 catch (Exception ex)
@@ -223,7 +223,7 @@ namespace GameFix.UI
             try
             {
                 if (IsDisposed) return;
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             catch { }
         }

@@ -53,8 +53,8 @@ namespace GameFix.UI
             _uninstallBtn.Click += delegate { UninstallSelected(); };
             top.Controls.Add(_uninstallBtn);
 
-            var sl = new Label { Text = "来源", Font = Theme.Font(8.5f), ForeColor = Theme.Muted, AutoSize = true, Location = new Point(420, 13) };
-            top.Controls.Add(sl);
+            var sourceLbl = new Label { Text = "来源", Font = Theme.Font(8.5f), ForeColor = Theme.Muted, AutoSize = true, Location = new Point(420, 13) };
+            top.Controls.Add(sourceLbl);
             _sourceCombo = new Dropdown { Width = 196, Height = 34, Location = new Point(454, 4), BackColor = Theme.Bg };
             _sourceCombo.Items = new[] { "自动 (有网官方, 无网离线)", "官方包优先", "仅离线包" };
             _sourceCombo.SelectedIndex = 0;
@@ -402,15 +402,10 @@ namespace GameFix.UI
                         failures.Add(c.name + " — " + why);
                         if (IsHandleCreated)
                         {
-                            // These locals are declared inside the loop body, so each queued
-                            // delegate sees this item's values even after the loop has moved on.
-                            string reason = why;
-                            int n = step;
-                            Component item = c;
                             BeginInvoke((MethodInvoker)delegate
                             {
-                                AppendLog(string.Format("({0}/{1}) 跳过: {2} — {3}", n, targets.Count, item.name, reason));
-                                _progress.Value = Math.Min(n, _progress.Maximum);
+                                AppendLog(string.Format("({0}/{1}) 跳过: {2} — {3}", step, targets.Count, c.name, why));
+                                _progress.Value = Math.Min(step, _progress.Maximum);
                             });
                         }
                         continue;
@@ -430,11 +425,10 @@ namespace GameFix.UI
                     InstallResult r = installer.Install(c);
                     if (IsHandleCreated)
                     {
-                        int pos = step;
                         BeginInvoke((MethodInvoker)delegate
                         {
                             AppendLog((r.Success ? "成功: " : "失败: ") + r.Message);
-                            _progress.Value = Math.Min(pos, _progress.Maximum);
+                            _progress.Value = Math.Min(step, _progress.Maximum);
                         });
                     }
                     if (r.Success) ok++;
@@ -575,12 +569,12 @@ namespace GameFix.UI
             {
                 switch (c.state)
                 {
-                    case DetectState.Installed: _counts["installed"] = Get("installed") + 1; break;
-                    case DetectState.Missing: _counts["missing"] = Get("missing") + 1; break;
-                    case DetectState.Outdated: _counts["outdated"] = Get("outdated") + 1; break;
-                    case DetectState.OnDemand: _counts["ondemand"] = Get("ondemand") + 1; break;
-                    case DetectState.Manual: _counts["manual"] = Get("manual") + 1; break;
-                    case DetectState.NotApplicable: _counts["na"] = Get("na") + 1; break;
+                    case DetectState.Installed: _counts["installed"] = CountOf("installed") + 1; break;
+                    case DetectState.Missing: _counts["missing"] = CountOf("missing") + 1; break;
+                    case DetectState.Outdated: _counts["outdated"] = CountOf("outdated") + 1; break;
+                    case DetectState.OnDemand: _counts["ondemand"] = CountOf("ondemand") + 1; break;
+                    case DetectState.Manual: _counts["manual"] = CountOf("manual") + 1; break;
+                    case DetectState.NotApplicable: _counts["na"] = CountOf("na") + 1; break;
                 }
             }
             InvalidateSummary();
@@ -589,7 +583,7 @@ namespace GameFix.UI
         /// <summary>
         /// This returns 0 for a key that has not been counted yet.
         /// </summary>
-        int Get(string k)
+        int CountOf(string k)
         {
             int v;
             return _counts.TryGetValue(k, out v) ? v : 0;

@@ -24,7 +24,7 @@ namespace GameFix.UI
         [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
 
         private readonly UpdateInfo _info;
-        private readonly string _current;
+        private readonly string _currentVersion;
 
         private FlatButton _applyBtn;
         private FlatButton _cancelBtn;
@@ -40,7 +40,7 @@ namespace GameFix.UI
         public UpdateDialog(UpdateInfo info, string currentVersion)
         {
             _info = info;
-            _current = currentVersion;
+            _currentVersion = currentVersion;
 
             FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterParent;
@@ -77,7 +77,7 @@ namespace GameFix.UI
             Controls.Add(title);
 
             Label sub = new Label();
-            sub.Text = "当前 v" + _current + "  →  最新 v" + _info.version + "，更新后运行库文件与设置都会保留。";
+            sub.Text = "当前 v" + _currentVersion + "  →  最新 v" + _info.version + "，更新后运行库文件与设置都会保留。";
             sub.Font = Theme.Font(9f, FontStyle.Regular);
             sub.ForeColor = Theme.TextDim;
             sub.AutoSize = true;
@@ -344,7 +344,7 @@ namespace GameFix.UI
                 // if the handle goes away in between, and that is swallowed too.
                 if (IsDisposed) return;
                 // BeginInvoke does not wait, so the worker never blocks on the UI thread.
-                BeginInvoke((Delegate)action);
+                BeginInvoke(action);
             }
             catch { }
         }
